@@ -1,18 +1,12 @@
 using Melviren.Common.Utilities;
-using Melviren.IPC.Remoting.Common;
 using Melviren.IPC.Remoting.Client;
 
-using Ansys.Common.Interop.Addins;
-using Ansys.Common.Interop.MelvirenCoreObjects;
-using Ansys.Common.Interop.AnsysWB;
-using Ansys.Common.Interop.DSGUIState;
-using Ansys.Common.Interop.DSObjectsAuto;
-using Ansys.Common.Interop.DSOBWBApplet;
-using Ansys.Common.Interop.DSOCWBApplet;
-using Ansys.Common.Interop.DSQSApplet;
-using Ansys.Common.Interop.DSTreeRemoteAccessor;
-using Ansys.Common.Interop.DSWBApplet;
-using Ansys.Common.Interop.WBUtils;
+using Melmedex.Common.Interop.MelvirenCoreObjects;
+using Melmedex.Common.Interop.MelmedexWB;
+using Melmedex.Common.Interop.DSGUIState;
+using Melmedex.Common.Interop.DSObjectsAuto;
+using Melmedex.Common.Interop.DSWBApplet;
+using Melmedex.Common.Interop.WBUtils;
 
 using System;
 using System.Collections.Generic;
@@ -24,15 +18,6 @@ using System.Collections;
 
 namespace Melviren.Meshing.AddinHandler
 {
-    // Interface for IPC Handlers
-    public interface IMeshingAddinHandler
-    {
-        bool Initialize();
-        void Connect();
-        void Close();
-        void Terminate();
-    }
-        
     public class MeshingAddinMgr
     {
         #region Members
@@ -150,7 +135,7 @@ namespace Melviren.Meshing.AddinHandler
                 this.clientToServerConnection = clientToServerConnection;
 
                 // Get Simulation applet interface exposed by the interop dll, and try setup the events.
-                _dsIApplet = wb.AppletList.WBApplet["DSApplet"];
+                _dsIApplet = wb.AppletList.get_WBApplet("DSApplet");
 
                 if (_dsIApplet.InMemory == 0)
                 {

@@ -1,13 +1,8 @@
-using Melviren.IPC.Remoting.Common;
 using Melviren.Meshing.RemoteItf;
-using Ansys.Common.Interop.MelvirenCoreObjects;
-using Ansys.Common.Interop.AnsysWB;
-using Ansys.Common.Interop.DSOBWBApplet;
-using Ansys.Common.Interop.DSOCWBApplet;
-using Ansys.Common.Interop.DSQSApplet;
-using Ansys.Common.Interop.DSWBApplet;
-using Ansys.Common.Interop.SimulationUIHandlers;
-using Ansys.Common.Interop.WBUtils;
+using Melmedex.Common.Interop.MelvirenCoreObjects;
+using Melmedex.Common.Interop.MelmedexWB;
+using Melmedex.Common.Interop.DSWBApplet;
+using Melmedex.Common.Interop.SimulationUIHandlers;
 
 using System;
 using System.Runtime.InteropServices;
@@ -56,8 +51,8 @@ namespace Melviren.Meshing.AddinHandler
         {
             closed = false;
             this.wb = simulationAddinMgr.WB;
-            simulationUIMgr = (ISimulationUIMgr)wb.Session.GenericDataMap["SimulationUIHandler"];
-            IApplet applet = wb.AppletList.WBApplet["DSApplet"];
+            simulationUIMgr = (ISimulationUIMgr)wb.Session.get_GenericDataMap("SimulationUIHandler");
+            IApplet applet = wb.AppletList.get_WBApplet("DSApplet");
             
             if (applet.InMemory == 0)
             {
@@ -114,7 +109,7 @@ namespace Melviren.Meshing.AddinHandler
                     return;
                 }
 
-                IApplet applet = wb.AppletList.WBApplet["DSApplet"];
+                IApplet applet = wb.AppletList.get_WBApplet("DSApplet");
 
                 if (applet.InMemory == 0)
                 {

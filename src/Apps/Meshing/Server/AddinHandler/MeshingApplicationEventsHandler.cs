@@ -2,24 +2,11 @@ namespace Melviren.Meshing.AddinHandler
 {
     using System;
     using Melviren.Meshing.RemoteItf;
-    using Melviren.IPC.Remoting;
-    using Melviren.Common.Utilities;
     using System.Diagnostics;
     using System.Globalization;
 
-    using Melmedex.Common.Interop.MechanicalAppObject;
     using Melmedex.Common.Interop.DSObjectsAuto;
-    using Melmedex.Common.Interop.DSObjects;
-    using Melmedex.Common.Interop.DSGeometryObjects;
-    using Melmedex.Common.Interop.DSMaterialObjects;
-    using Melmedex.Common.Interop.DSMeshingObjects;
-    using Melmedex.Common.Interop.DSCommonMechApp;
-    using Melmedex.Common.Interop.DSDOMechApp;
     using Melmedex.Common.Interop.DSWBApplet;
-    using Melmedex.Common.Interop.DSCommonWB;
-    using Melmedex.Common.Interop.DSInterfaces;
-    using Melmedex.Common.Interop.DSPath;
-    using Melmedex.Common.Interop.MelvirenObjectWorkbench;
     using Melmedex.Common.Interop.MelvirenCoreObjects;
     using Melmedex.Common.Interop.MelmedexWB;
 
@@ -262,6 +249,7 @@ namespace Melviren.Meshing.AddinHandler
 
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnAfterSave).RemoveCFncPtr(onAfterSavePtr);
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnTemporaryDatabaseSave).RemoveCFncPtr(onTemporaryDatabaseSavePtr);
+                ((INoMarshalMelvirenDelegate)dsAppObject.OnProcessingStateFinished).RemoveCFncPtr(onProcessingStateFinished);
 
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnAddCADMaterials).RemoveCFncPtr(onAddCADMaterialsPtr);
                 ((INoMarshalMelvirenDelegate)((IDSAlbionSimAddinCaller)dsAppObject.AlbionSimAddinCaller).OnFileSaveProject).RemoveCFncPtr(onFileSaveProjectPtr);

@@ -1,12 +1,6 @@
 namespace Melviren.Meshing.AddinHandler
 {
-    using Melviren.Core;
     using System;
-    using Melviren.Meshing.RemoteItf;
-    using Melviren.IPC.Remoting;
-    using Melmedex.Common.Interop.MelvirenObjectWorkbench;
-    using Melmedex.Common.Interop.MelmedexWB;
-    using Melviren.Common.Utilities;
 
     public interface IMeshingAddinHandler
     {
