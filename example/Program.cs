@@ -1,6 +1,7 @@
 // The host's part: a stand-in Mechanical session and Workbench, the add-in started on them as the
 // host starts it, a few events as a user's work would fire them, and what Workbench then holds.
 using System;
+using Melmedex.Common.Interop.DSObjects;
 using Melmedex.Common.Interop.DSObjectsAuto;
 using Melmedex.Common.Interop.DSObjectTypes;
 using Melmedex.Common.Interop.DSWBApplet;
