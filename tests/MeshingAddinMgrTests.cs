@@ -141,9 +141,12 @@ namespace Melviren.Meshing.AddinHandler.Tests
                 {
                     Thread.Sleep(10);
                 }
+                host.Mgr.ExecuteAsynchronousSerializedCallback((sender, args) => { throw new FrameworkBusyException(); }, null, null);
+                host.Flush();
 
-                Assert.Equal(new[] { stringTable.get_String("ID_WORKBENCH_BUSY"), stringTable.get_String("ID_OTHERAPPBUSY") },
-                    new[] { database.GetMessage(0).Text, database.GetMessage(1).Text });
+                Assert.Equal(new[] { stringTable.get_String("ID_WORKBENCH_BUSY"), stringTable.get_String("ID_OTHERAPPBUSY"),
+                    stringTable.get_String("ID_WORKBENCH_BUSY") },
+                    new[] { database.GetMessage(0).Text, database.GetMessage(1).Text, database.GetMessage(2).Text });
                 Assert.Equal("Info: " + stringTable.get_String("ID_WORKBENCH_BUSY"), host.Flush().Messages[0]);
             }
         }
@@ -199,6 +202,26 @@ namespace Melviren.Meshing.AddinHandler.Tests
 
                 Assert.False(host.Mgr.RegisterHandler(Handlers.SimulationParameterEventHandler, new ParameterEventsHandler(host.Mgr)));
                 Assert.Same(registered, host.Mgr.GetHandler(Handlers.SimulationParameterEventHandler));
+            }
+        }
+
+        [Fact]
+        public void FlushReturnsWhenNoSerializerRuns()
+        {
+            using (Host notInMemory = new Host(connect: false, inMemory: false))
+            using (Host notServed = new Host(connect: false, served: false))
+            using (Host terminated = new Host())
+            using (Host parentExited = new Host())
+            {
+                terminated.Mgr.Terminate();
+                parentExited.Mgr.OnParentProcessExited(null, null);
+
+                foreach (Host host in new[] { notInMemory, notServed, terminated, parentExited })
+                {
+                    Thread flush = new Thread(() => host.Flush()) { IsBackground = true };
+                    flush.Start();
+                    Assert.True(flush.Join(5000));
+                }
             }
         }
 

@@ -394,7 +394,14 @@ namespace Melviren.Meshing.AddinHandler
                     new WB2EventCallback(AllCallbacksCompletedMarker),
                     null,
                     callbackCompleted);
-                callbackCompleted.CallbackCompleted.WaitOne();
+                while (callbackCompleted.CallbackCompleted.WaitOne(10, false) == false)
+                {
+                    // No serializer thread runs the marker any more.
+                    if (_serializerThread == null || _serializerThread.IsAlive == false)
+                    {
+                        break;
+                    }
+                }
             }
         }
         private void AllCallbacksCompletedMarker(object sender, EventArgs args)
@@ -466,7 +473,18 @@ namespace Melviren.Meshing.AddinHandler
                     {
                         if (parentProcessHasExited == false)
                         {
-                            serializeData.callback(serializeData.sender, serializeData.args);
+                            try
+                            {
+                                serializeData.callback(serializeData.sender, serializeData.args);
+                            }
+                            catch (Ansys.Core.Commands.FrameworkBusyException)
+                            {
+                                AddMessageToMessageDatabase("ID_WORKBENCH_BUSY");
+                            }
+                            catch (Ansys.Core.Commands.ApplicationBusyException)
+                            {
+                                AddMessageToMessageDatabase("ID_OTHERAPPBUSY");
+                            }
                         }
                     }
                 }
