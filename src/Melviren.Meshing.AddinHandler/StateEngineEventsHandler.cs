@@ -170,7 +170,7 @@ namespace Melviren.Meshing.AddinHandler
                     WB2CellType eCellType = WB2CellType.None;
                     uint clsid = 0;
                     dsObject.getClsid(ref clsid);
-                    switch ((DSCLSID)(Int32)clsid)
+                    switch ((DSCLSID)clsid)
                     {
                         //Geometry
                         case DSCLSID.GADM_DDOM_PREPPG_TYPE:
@@ -253,7 +253,7 @@ namespace Melviren.Meshing.AddinHandler
                 WB2CellType cellType = WB2CellType.None;
                 uint clsid = 0;
                 dsObject.getClsid(ref clsid);
-                switch ((DSCLSID)(Int32)clsid)
+                switch ((DSCLSID)clsid)
                 {
                     case DSCLSID.MdlModelGrp_TYPE:
                     case DSCLSID.GEOM_MESH_INTERFACE_TYPE:
@@ -267,7 +267,7 @@ namespace Melviren.Meshing.AddinHandler
                     case DSCLSID.MATMDL_TYPE:
                     case DSCLSID.UNITS_TYPE:
                     case DSCLSID.MESH_CONTROL_TYPE:
-                        Int32 modelID = (Int32)GetModelID();
+                        uint modelID = GetModelID();
                         WB2CellType modelCellType = WB2CellType.Geometry;
                         Melmedex.Common.Interop.DSObjectTypes.CellState modelCellState =
                             Melmedex.Common.Interop.DSObjectTypes.CellState.kCacheInvalid;
@@ -276,7 +276,7 @@ namespace Melviren.Meshing.AddinHandler
                         List<uint> childrenStateToConsider = new List<uint>();
                         childrenStateToConsider.Add(clsid);
 
-                        UpdateCellStateInWB2IfNecessary((uint)modelID, modelCellType, modelCellState,
+                        UpdateCellStateInWB2IfNecessary(modelID, modelCellType, modelCellState,
                                 isProtoTypeChange, isNodeMove,
                                 childrenStateToConsider,
                                 null);
@@ -311,30 +311,26 @@ namespace Melviren.Meshing.AddinHandler
                 List<UInt32> consideredDispid = null;
                 UInt32 clsid = 0;
                 dsObject.getClsid(ref clsid);
-                switch ((DSCLSID)(Int32)clsid)
+                switch ((DSCLSID)clsid)
                 {
                     case DSCLSID.PARAMETER_MANAGER_TYPE:
-                        id = (uint)GetModelID();
+                        id = GetModelID();
                         cellType = WB2CellType.Geometry;
-                        List<UInt32> childrenCLSID1 = new List<uint>();
-                        childrenCLSID1.Add((UInt32)clsid);
-                        consideredChildrenClsid = childrenCLSID1;
-                        List<UInt32> dispID1 = new List<uint>();
-                        dispID1.Add(propChangeArgs.DispID);
-                        consideredDispid = dispID1;
+                        consideredChildrenClsid = new List<uint>();
+                        consideredChildrenClsid.Add(clsid);
+                        consideredDispid = new List<uint>();
+                        consideredDispid.Add(propChangeArgs.DispID);
                         break;
                     case DSCLSID.RELTP_RO_TYPE:
                         switch ((kDispId_BodyGroup)propChangeArgs.DispID)
                         {
                             case kDispId_BodyGroup.kDispId_BG_DELETED:
-                                id = (uint)GetModelID();
+                                id = GetModelID();
                                 cellType = WB2CellType.Geometry;
-                                List<UInt32> childrenCLSID2 = new List<uint>();
-                                childrenCLSID2.Add((UInt32)clsid);
-                                consideredChildrenClsid = childrenCLSID2;
-                                List<UInt32> dispID2 = new List<uint>();
-                                dispID2.Add(propChangeArgs.DispID);
-                                consideredDispid = dispID2;
+                                consideredChildrenClsid = new List<uint>();
+                                consideredChildrenClsid.Add(clsid);
+                                consideredDispid = new List<uint>();
+                                consideredDispid.Add(propChangeArgs.DispID);
                                 break;
                         }
                         break;
@@ -370,14 +366,12 @@ namespace Melviren.Meshing.AddinHandler
                             case kDispId_ProtoType.kDispId_PT_GM_INFLATION_SIZE_FUNCTION_CHANGED_GROWTH_RATE:
                             case kDispId_ProtoType.kDispId_PT_GM_INFLATION_SIZE_FUNCTION_CHANGED_GROWTH_RATE_TYPE:
                             case kDispId_ProtoType.kDispId_PT_GM_INFLATION_SIZE_FUNCTION_TRANSITION_RATIO_CHANGED:
-                                id = (uint)GetModelID();
+                                id = GetModelID();
                                 cellType = WB2CellType.Geometry;
-                                List<UInt32> childrenCLSID3 = new List<uint>();
-                                childrenCLSID3.Add((UInt32)clsid);
-                                consideredChildrenClsid = childrenCLSID3;
-                                List<UInt32> dispID3 = new List<uint>();
-                                dispID3.Add(propChangeArgs.DispID);
-                                consideredDispid = dispID3;
+                                consideredChildrenClsid = new List<uint>();
+                                consideredChildrenClsid.Add(clsid);
+                                consideredDispid = new List<uint>();
+                                consideredDispid.Add(propChangeArgs.DispID);
                                 break;
                         }
                         break;
@@ -389,54 +383,46 @@ namespace Melviren.Meshing.AddinHandler
                             case kDispId_Component.kDispId_LAUNCH_MESH:
                             case kDispId_Component.kDispId_OBJECT_CHANGED:
                                 {
-                                    id = (uint)GetModelID();
+                                    id = GetModelID();
                                     cellType = WB2CellType.Geometry;
-                                    List<UInt32> childrenCLSID4 = new List<uint>();
-                                    childrenCLSID4.Add((UInt32)clsid);
-                                    consideredChildrenClsid = childrenCLSID4;
-                                    List<UInt32> dispID4 = new List<uint>();
-                                    dispID4.Add(propChangeArgs.DispID);
-                                    consideredDispid = dispID4;
+                                    consideredChildrenClsid = new List<uint>();
+                                    consideredChildrenClsid.Add(clsid);
+                                    consideredDispid = new List<uint>();
+                                    consideredDispid.Add(propChangeArgs.DispID);
                                 }
                                 break;
                         }
                         if (propChangeArgs.DispID == 1)
                         {
-                            id = (uint)GetModelID();
+                            id = GetModelID();
                             cellType = WB2CellType.Geometry;
-                            List<UInt32> childrenCLSID5 = new List<uint>();
-                            childrenCLSID5.Add((UInt32)clsid);
-                            consideredChildrenClsid = childrenCLSID5;
-                            List<UInt32> dispID5 = new List<uint>();
-                            dispID5.Add(propChangeArgs.DispID);
-                            consideredDispid = dispID5;
+                            consideredChildrenClsid = new List<uint>();
+                            consideredChildrenClsid.Add(clsid);
+                            consideredDispid = new List<uint>();
+                            consideredDispid.Add(propChangeArgs.DispID);
                         }
                         break;
                     case DSCLSID.CONTACT_MANAGER_TYPE:
                     case DSCLSID.CONREGION_TYPE:
                         {
-                            id = (uint)GetModelID();
+                            id = GetModelID();
                             cellType = WB2CellType.Geometry;
-                            List<UInt32> childrenCLSID6 = new List<uint>();
-                            childrenCLSID6.Add((UInt32)clsid);
-                            consideredChildrenClsid = childrenCLSID6;
-                            List<UInt32> dispID6 = new List<uint>();
-                            dispID6.Add(propChangeArgs.DispID);
-                            consideredDispid = dispID6;
+                            consideredChildrenClsid = new List<uint>();
+                            consideredChildrenClsid.Add(clsid);
+                            consideredDispid = new List<uint>();
+                            consideredDispid.Add(propChangeArgs.DispID);
                         }
                         break;
                     case DSCLSID.MATMDL_TYPE:
                     case DSCLSID.UNITS_TYPE:
                     case DSCLSID.MESH_CONTROL_TYPE:
                         {
-                            id = (uint)GetModelID();
+                            id = GetModelID();
                             cellType = WB2CellType.Geometry;
-                            List<UInt32> childrenCLSID7 = new List<uint>();
-                            childrenCLSID7.Add((UInt32)clsid);
-                            consideredChildrenClsid = childrenCLSID7;
-                            List<UInt32> dispID7 = new List<uint>();
-                            dispID7.Add(propChangeArgs.DispID);
-                            consideredDispid = dispID7;
+                            consideredChildrenClsid = new List<uint>();
+                            consideredChildrenClsid.Add(clsid);
+                            consideredDispid = new List<uint>();
+                            consideredDispid.Add(propChangeArgs.DispID);
                         }
                         break;
                     case DSCLSID.NODEMOVE_TYPE:
@@ -446,14 +432,12 @@ namespace Melviren.Meshing.AddinHandler
                             case kDispId_NodeMove.kDispId_NM_MOVE_Y_VARIABLE:
                             case kDispId_NodeMove.kDispId_NM_MOVE_Z_VARIABLE:
                                 {
-                                    id = (uint)GetModelID();
+                                    id = GetModelID();
                                     cellType = WB2CellType.Geometry;
-                                    List<UInt32> childrenCLSID8 = new List<uint>();
-                                    childrenCLSID8.Add((UInt32)clsid);
-                                    consideredChildrenClsid = childrenCLSID8;
-                                    List<UInt32> dispID8 = new List<uint>();
-                                    dispID8.Add(propChangeArgs.DispID);
-                                    consideredDispid = dispID8;
+                                    consideredChildrenClsid = new List<uint>();
+                                    consideredChildrenClsid.Add(clsid);
+                                    consideredDispid = new List<uint>();
+                                    consideredDispid.Add(propChangeArgs.DispID);
                                 }
                                 break;
                         }
@@ -476,12 +460,10 @@ namespace Melviren.Meshing.AddinHandler
                                         {
                                             dsParentObject.getParent(ref id);
                                             cellType = WB2CellType.Geometry;
-                                            List<UInt32> childrenCLSID9 = new List<uint>();
-                                            childrenCLSID9.Add((UInt32)clsid);
-                                            consideredChildrenClsid = childrenCLSID9;
-                                            List<UInt32> dispID9 = new List<uint>();
-                                            dispID9.Add(propChangeArgs.DispID);
-                                            consideredDispid = dispID9;
+                                            consideredChildrenClsid = new List<uint>();
+                                            consideredChildrenClsid.Add(clsid);
+                                            consideredDispid = new List<uint>();
+                                            consideredDispid.Add(propChangeArgs.DispID);
                                         }
                                         break;
                                     case (uint)DSCLSID.CONNECTION_GROUP_TYPE:
@@ -489,12 +471,10 @@ namespace Melviren.Meshing.AddinHandler
                                         {
                                             dsParentObject.getParent(ref id);
                                             cellType = WB2CellType.Geometry;
-                                            List<UInt32> childrenCLSIDA = new List<uint>();
-                                            childrenCLSIDA.Add((UInt32)clsid);
-                                            consideredChildrenClsid = childrenCLSIDA;
-                                            List<UInt32> dispIDA = new List<uint>();
-                                            dispIDA.Add(propChangeArgs.DispID);
-                                            consideredDispid = dispIDA;
+                                            consideredChildrenClsid = new List<uint>();
+                                            consideredChildrenClsid.Add(clsid);
+                                            consideredDispid = new List<uint>();
+                                            consideredDispid.Add(propChangeArgs.DispID);
                                         }
                                         break;
                                 }
@@ -518,7 +498,7 @@ namespace Melviren.Meshing.AddinHandler
 
         private bool IsChangeToContactObjectForDataTransfer(uint clsid)
         {
-            switch ((DSCLSID)(Int32)clsid)
+            switch ((DSCLSID)clsid)
             {
                 case DSCLSID.CONTACT_MANAGER_TYPE:
                 case DSCLSID.CONREGION_TYPE:
@@ -530,7 +510,7 @@ namespace Melviren.Meshing.AddinHandler
         private void MarkModelCellModifiedDueToGrandchildOfModelObjectChange(
             IDSHierarchyObject dsObject)
         {
-            Int32 modelID = (Int32)GetModelID();
+            uint modelID = GetModelID();
             WB2CellType modelCellType = WB2CellType.Geometry;
             Melmedex.Common.Interop.DSObjectTypes.CellState modelCellState =
                 Melmedex.Common.Interop.DSObjectTypes.CellState.kCacheInvalid;
@@ -538,7 +518,7 @@ namespace Melviren.Meshing.AddinHandler
             bool isNodeMove = false;
             if (modelID != 0)
             {
-                UpdateCellStateInWB2IfNecessary((uint)modelID, modelCellType, modelCellState,
+                UpdateCellStateInWB2IfNecessary(modelID, modelCellType, modelCellState,
                         isProtoTypeChange, isNodeMove,
                         null,
                         null);
@@ -558,14 +538,14 @@ namespace Melviren.Meshing.AddinHandler
                 if (changeArgs.ObjectCLSID == (UInt32)DSCLSID.RELTP_PART 
                     || changeArgs.ObjectCLSID == (UInt32)DSCLSID.com_melmedex_entity_selection)
                 {
-                    Int32 modelID = (Int32)GetModelID();
+                    uint modelID = GetModelID();
                     if (modelID != 0)
                     {
                         IDSTreeRootAuto treeRoot = dsAppObject.TreeNoCreate as IDSTreeRootAuto;
                         Melmedex.Common.Interop.DSObjectTypes.CellState modelCellState = 
                             ((IStateEngineObject)treeRoot.StateEngineObject).get_CellState(
-                            (Melmedex.Common.Interop.DSObjectTypes.WB2_CellType)WB2CellType.Geometry, (uint)modelID);
-                        UpdateCellStateInWB2IfNecessary((uint)modelID, WB2CellType.Geometry, modelCellState);
+                            (Melmedex.Common.Interop.DSObjectTypes.WB2_CellType)WB2CellType.Geometry, modelID);
+                        UpdateCellStateInWB2IfNecessary(modelID, WB2CellType.Geometry, modelCellState);
                     }
                 }
             }
