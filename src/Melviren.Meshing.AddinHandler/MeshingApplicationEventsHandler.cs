@@ -34,7 +34,6 @@ namespace Melviren.Meshing.AddinHandler
         private MelvirenDelegateFunc onAfterSaveDelegate = null;
         private IntPtr onAfterSavePtr = IntPtr.Zero;
         private MelvirenDelegateFunc onProcessingStateFinishedDelegate = null;
-        private IntPtr onProcessingStateFinished = IntPtr.Zero;
         private IntPtr onProcessingStateFinishedPtr = IntPtr.Zero;
 
         private MelvirenDelegateFunc onAddCADMaterialsDelegate = null;
@@ -86,7 +85,7 @@ namespace Melviren.Meshing.AddinHandler
 
         private ISimulationEventHandlers simulationEventHandler;
 
-        private DateTime lastMassageSentToWB2TimeStamp = DateTime.MinValue;
+        private DateTime lastMessageSentToWB2TimeStamp = DateTime.MinValue;
 
         Melmedex.Common.Interop.MelmedexWB.IWB wb = null;
         Melmedex.Common.Interop.DSWBApplet.IDSAppObject dsAppObject = null;
@@ -96,7 +95,7 @@ namespace Melviren.Meshing.AddinHandler
         {
             mgr.RegisterHandler(Handlers.SimulationApplicationEventHandler, this);
             this.simulationAddinMgr = mgr;
-            this.lastMassageSentToWB2TimeStamp = DateTime.MinValue;
+            this.lastMessageSentToWB2TimeStamp = DateTime.MinValue;
             this.onTemporaryDatabaseSaveDelegate += new MelvirenDelegateFunc(OnTemporaryDatabaseSave);
             this.onAfterSaveDelegate += new MelvirenDelegateFunc(OnAfterSave);
             this.onProcessingStateFinishedDelegate += new MelvirenDelegateFunc(UpdateMessagesOnProcessingStateFinished);
@@ -149,8 +148,8 @@ namespace Melviren.Meshing.AddinHandler
                 this.onTemporaryDatabaseSavePtr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.onTemporaryDatabaseSaveDelegate);
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnTemporaryDatabaseSave).AddCFncPtr(onTemporaryDatabaseSavePtr);
 
-                this.onProcessingStateFinished = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.onProcessingStateFinishedDelegate);
-                ((INoMarshalMelvirenDelegate)dsAppObject.OnProcessingStateFinished).AddCFncPtr(onProcessingStateFinished);
+                this.onProcessingStateFinishedPtr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.onProcessingStateFinishedDelegate);
+                ((INoMarshalMelvirenDelegate)dsAppObject.OnProcessingStateFinished).AddCFncPtr(onProcessingStateFinishedPtr);
 
                 this.onAddCADMaterialsPtr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.onAddCADMaterialsDelegate);
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnAddCADMaterials).AddCFncPtr(onAddCADMaterialsPtr);
@@ -249,7 +248,7 @@ namespace Melviren.Meshing.AddinHandler
 
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnAfterSave).RemoveCFncPtr(onAfterSavePtr);
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnTemporaryDatabaseSave).RemoveCFncPtr(onTemporaryDatabaseSavePtr);
-                ((INoMarshalMelvirenDelegate)dsAppObject.OnProcessingStateFinished).RemoveCFncPtr(onProcessingStateFinished);
+                ((INoMarshalMelvirenDelegate)dsAppObject.OnProcessingStateFinished).RemoveCFncPtr(onProcessingStateFinishedPtr);
 
                 ((INoMarshalMelvirenDelegate)dsAppObject.OnAddCADMaterials).RemoveCFncPtr(onAddCADMaterialsPtr);
                 ((INoMarshalMelvirenDelegate)((IDSAlbionSimAddinCaller)dsAppObject.AlbionSimAddinCaller).OnFileSaveProject).RemoveCFncPtr(onFileSaveProjectPtr);
@@ -324,7 +323,7 @@ namespace Melviren.Meshing.AddinHandler
                 if (ShouldSendMessageToWB2(messageTimeStamp))
                 {
                     SendMessageToWB2(message);
-                    this.lastMassageSentToWB2TimeStamp = messageTimeStamp;
+                    this.lastMessageSentToWB2TimeStamp = messageTimeStamp;
                 }
             }
             return 0;
@@ -366,9 +365,10 @@ namespace Melviren.Meshing.AddinHandler
                 if (ShouldSendMessageToWB2(messageTimeStamp))
                 {
                     SendMessageToWB2(message);
-                    this.lastMassageSentToWB2TimeStamp = messageTimeStamp;
+                    this.lastMessageSentToWB2TimeStamp = messageTimeStamp;
                 }
-            }             // disable stoppability
+            }
+            // disable stoppability
             OnDisableStoppableOperation(sender, args);
             return 0;
         }
@@ -380,8 +380,8 @@ namespace Melviren.Meshing.AddinHandler
 
         private bool ShouldSendMessageToWB2(DateTime curMessageTimeStamp)
         {
-            if (this.lastMassageSentToWB2TimeStamp == DateTime.MinValue ||     // never sent before
-                this.lastMassageSentToWB2TimeStamp < curMessageTimeStamp)      // have not send this one before
+            if (this.lastMessageSentToWB2TimeStamp == DateTime.MinValue ||     // never sent before
+                this.lastMessageSentToWB2TimeStamp < curMessageTimeStamp)      // have not send this one before
             {
                 if (curMessageTimeStamp <= DateTime.Now) // check the time stamp is not in the future
                 {
