@@ -80,7 +80,7 @@ namespace Melviren.Meshing.AddinHandler
             _serializerLock = new Object();
             _serializerTerminateEvent = new AutoResetEvent(false);
             _serializerQueue = new Queue<SerializerData>();
-            #endregion }"IDataUtilities"
+            #endregion // "IDataUtilities"
         }   
 
         #endregion // Constructor

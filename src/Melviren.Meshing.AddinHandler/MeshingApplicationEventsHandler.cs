@@ -19,7 +19,7 @@ namespace Melviren.Meshing.AddinHandler
 
     public delegate void AsyncDelegateForStateEvents(object sender, EventArgs args);
     /// <summary>
-    /// The interface methods are form Melmedex.Common.Interop.MelvirenCoreObjects.IMelvirenDelegate
+    /// The interface methods are from Melmedex.Common.Interop.MelvirenCoreObjects.IMelvirenDelegate
     /// </summary>
     [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
     public delegate int MelvirenDelegateFunc([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.IUnknown)] object sender,

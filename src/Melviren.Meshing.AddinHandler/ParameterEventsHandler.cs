@@ -11,7 +11,7 @@ namespace Melviren.Meshing.AddinHandler
 {
     public partial class ParameterEventsHandler : IMeshingAddinHandler
     {
-                #region Members
+        #region Members
 
         private const string handlerName = "ParameterEventsHandler";
 
